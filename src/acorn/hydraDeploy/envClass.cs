@@ -1412,8 +1412,8 @@ namespace hydraDeploy
                                     LogRecord.LogRec("The file is disabled, " + readid);
                                     continue;
                                 }
-                                bool ret1 = FileHandle.xCopy(Path.Combine(sourceDir, "driver", readid), Path.Combine(targetDir, "driver", readid));
-                                if (!ret1)
+                                bool bret1 = FileHandle.xCopy(Path.Combine(sourceDir, "driver", readid), Path.Combine(targetDir, "driver", readid));
+                                if (!bret1)
                                 {
                                     LogRecord.LogRec(String.Format("process_driver Copy fail {0}", readid));
                                     ret = Program.ERROR_CODE.ERROR_PREDEPLOY_DRIVER;

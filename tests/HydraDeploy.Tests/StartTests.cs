@@ -1,0 +1,58 @@
+using System.IO;
+using Xunit;
+
+namespace HydraDeploy.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void HelpPrintsUsageAndNoDotaskIsRefused()
+        {
+            using (var hydra = new Launcher())
+            {
+                Assert.Equal(0, hydra.Run("-help"));
+                Assert.Contains("-dotask,when call hydraDeploy.exe", hydra.Output);
+
+                Assert.Equal(20, hydra.Run("-projectName=P"));
+                Assert.Contains("-projectName=<name of current project>", hydra.Output);
+            }
+        }
+
+        [Fact]
+        public void NoUpdateIsWrittenToTheHistory()
+        {
+            using (var hydra = new Launcher())
+            {
+                hydra.WriteIni("100");
+                Assert.Equal(31, hydra.Run("-dotask", "-projectName=P"));
+                Assert.Contains("No update", File.ReadAllText(hydra["FDAutoUpdaterHistory.txt"]));
+                Assert.Equal("[config]\nstatus=100\n", File.ReadAllText(hydra["FDAutoUpdate.ini"]));
+            }
+        }
+
+        [Fact]
+        public void UnfinishedDownloadOrNoIniStops()
+        {
+            using (var hydra = new Launcher())
+            {
+                Assert.Equal(33, hydra.Run("-dotask", "-projectName=P"));
+
+                hydra.WriteIni("5");
+                Assert.Equal(32, hydra.Run("-dotask", "-projectName=P"));
+                Assert.False(File.Exists(hydra["FDAutoUpdaterHistory.txt"]));
+            }
+        }
+
+        [Fact]
+        public void CompleteDownloadGoesOnToTheSource()
+        {
+            using (var hydra = new Launcher())
+            {
+                hydra.WriteIni("12");
+                Assert.Equal(20, hydra.Run("-dotask", "-projectName=P", "-source=" + hydra["missing/DownloadTemp"]));
+                Assert.Contains("download already complete", hydra.Output);
+                Assert.Contains("ERROR_MISSING_SOURCE_FOLDER", hydra.Output);
+            }
+        }
+    }
+}

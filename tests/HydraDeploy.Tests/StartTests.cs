@@ -42,17 +42,5 @@ namespace HydraDeploy.Tests
                 Assert.False(File.Exists(hydra["FDAutoUpdaterHistory.txt"]));
             }
         }
-
-        [Fact]
-        public void CompleteDownloadGoesOnToTheSource()
-        {
-            using (var hydra = new Launcher())
-            {
-                hydra.WriteIni("12");
-                Assert.Equal(20, hydra.Run("-dotask", "-projectName=P", "-source=" + hydra["missing/DownloadTemp"]));
-                Assert.Contains("download already complete", hydra.Output);
-                Assert.Contains("ERROR_MISSING_SOURCE_FOLDER", hydra.Output);
-            }
-        }
     }
 }

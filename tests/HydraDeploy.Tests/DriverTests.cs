@@ -1,0 +1,46 @@
+using System.IO;
+using Xunit;
+
+namespace HydraDeploy.Tests
+{
+    public class DriverTests
+    {
+        // what the msiexec.exe stand-in beside the launcher holds as installed
+        private static string[] Installed()
+        {
+            return File.ReadAllLines(Path.Combine(Launcher.Dir, "msiexec.installed"));
+        }
+
+        [Fact]
+        public void DriverIsInstalledThenUninstalledByDeletelistOrDisabling()
+        {
+            using (var hydra = new Launcher())
+            {
+                File.WriteAllText(hydra["ClientStatus.json"], "{\"sync\":{\"status\":{\"driver\":{\"filelist\":[],\"deletelist\":[]}}}}");
+                var download = new Download(hydra);
+                download.Add("driver", "usbdrv", false, "resource/usbdrv64.msi", "resource/usbdrv32.msi");
+                download.Add("driver", "camdrv", false, "resource/camdrv.msi");
+                Assert.Equal(0, download.Deploy());
+
+                string usb = hydra["driver/usbdrv/resource/usbdrv64.msi"];
+                string cam = hydra["driver/camdrv/resource/camdrv.msi"];
+                Assert.Contains(usb, Installed());
+                Assert.Contains(cam, Installed());
+                Assert.DoesNotContain(hydra["driver/usbdrv/resource/usbdrv32.msi"], Installed());
+                string history = File.ReadAllText(hydra["FDAutoUpdaterHistory.txt"]);
+                Assert.Contains("driver: usbdrv", history);
+                Assert.Contains("driver: camdrv", history);
+
+                download = new Download(hydra);
+                download.Delete("driver", "usbdrv");
+                download.Add("driver", "camdrv", true, "resource/camdrv.msi");
+                Assert.Equal(0, download.Deploy());
+
+                Assert.DoesNotContain(usb, Installed());
+                Assert.False(Directory.Exists(hydra["driver/usbdrv"]));
+                Assert.DoesNotContain(cam, Installed());
+                Assert.True(File.Exists(cam));
+            }
+        }
+    }
+}

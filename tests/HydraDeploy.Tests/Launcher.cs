@@ -46,6 +46,9 @@ namespace HydraDeploy.Tests
             start.EnvironmentVariables["APSTHOME"] = Home;
             using (var process = Process.Start(start))
             {
+                // a key for -debug
+                process.StandardInput.Write("x");
+                process.StandardInput.Close();
                 Output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 return process.ExitCode;

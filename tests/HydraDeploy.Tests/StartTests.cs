@@ -19,6 +19,17 @@ namespace HydraDeploy.Tests
         }
 
         [Fact]
+        public void DebugWaitsForAKeyFirst()
+        {
+            using (var hydra = new Launcher())
+            {
+                Assert.Equal(0, hydra.Run("-debug", "-help"));
+                Assert.StartsWith("Wait for debug, press any key to continue...", hydra.Output);
+                Assert.Contains("-[help], show help information", hydra.Output);
+            }
+        }
+
+        [Fact]
         public void NoUpdateIsWrittenToTheHistory()
         {
             using (var hydra = new Launcher())

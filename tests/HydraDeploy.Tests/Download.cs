@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.IO.Compression;
 using Newtonsoft.Json.Linq;
 
@@ -64,10 +65,7 @@ namespace HydraDeploy.Tests
         {
             File.WriteAllText(hydra["dl/SyncStatus.json"], Sync.ToString());
             string[] args = { "-dotask", "-projectName=Hydra", "-source=" + Source, "-log=" + hydra["trace.log"] };
-            string[] all = new string[args.Length + more.Length];
-            args.CopyTo(all, 0);
-            more.CopyTo(all, args.Length);
-            return hydra.Run(all);
+            return hydra.Run(args.Concat(more).ToArray());
         }
     }
 }

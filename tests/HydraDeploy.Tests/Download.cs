@@ -1,5 +1,4 @@
 using System.IO;
-using System.Linq;
 using System.IO.Compression;
 using Newtonsoft.Json.Linq;
 
@@ -61,11 +60,10 @@ namespace HydraDeploy.Tests
             return (JObject)Sync[package];
         }
 
-        public int Deploy(params string[] more)
+        public int Deploy()
         {
             File.WriteAllText(hydra["dl/SyncStatus.json"], Sync.ToString());
-            string[] args = { "-dotask", "-projectName=Hydra", "-source=" + Source, "-log=" + hydra["trace.log"] };
-            return hydra.Run(args.Concat(more).ToArray());
+            return hydra.Run("-dotask", "-projectName=Hydra", "-source=" + Source, "-log=" + hydra["trace.log"]);
         }
     }
 }

@@ -576,7 +576,7 @@ namespace hydraDeploy
                         JObject obj = j.Value as JObject;
                         if (obj != null)
                         {
-                            JArray ja = obj["filelist"] as JArray;
+                            JArray ja = obj["filelist"] as JArray ?? new JArray();
 
                             foreach (JObject jb in ja)
                             {
@@ -1515,7 +1515,7 @@ namespace hydraDeploy
                 if (companySettingNode != null && companySettingNode.HasChildNodes)
                 {
                     string configfile = Path.Combine(targetDir, "config.ini");
-                    XmlNodeList xl = companySettingNode.SelectNodes("./item");
+                    XmlNodeList xl = companySettingNode.SelectNodes("./filelist/item");
                     foreach (XmlNode node in xl)
                     {
                         if (node != null && node.HasChildNodes)

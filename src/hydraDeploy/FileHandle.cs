@@ -153,6 +153,7 @@ namespace hydraDeploy
         public static bool XCopyProject(string originalDirectory, string newDirectory)
         {
             LogRecord.LogRec("XCopyProject ++");
+            bCopy = true;
 
             getSkipList();
 

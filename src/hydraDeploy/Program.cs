@@ -273,7 +273,7 @@ namespace hydraDeploy
                                 goto PreExitHandle;
                             }
                         }
-                        else
+                        //either copy succeeded, so drivers are processed
                         {
                             LogRecord.LogRec("xcopy full project files --");
 

@@ -40,6 +40,17 @@ namespace HydraDeploy.Tests
                 Assert.False(Directory.Exists(hydra["driver/usbdrv"]));
                 Assert.DoesNotContain(cam, Installed());
                 Assert.True(File.Exists(cam));
+
+                // a file where the framework has a folder fails the first project copy; the fallback copy (which here
+                // writes beside the target, its paths joined by '\') succeeds, and the drivers are installed all the same
+                File.WriteAllText(hydra["bin"], "");
+                download = new Download(hydra);
+                download.Add("framework", "fw", null, "bin/tool.txt");
+                download.Add("driver", "camdrv", false, "resource/camdrv.msi");
+                Assert.Equal(0, download.Deploy());
+                File.Delete(hydra.Home + "\\bin\\tool.txt");
+                Directory.Delete(hydra.Home + "\\bin");
+                Assert.Contains(cam, Installed());
             }
         }
     }

@@ -98,6 +98,7 @@ namespace HydraDeploy.Tests
         [InlineData("size differs", 8)]
         [InlineData("no framework zip", 11)]
         [InlineData("../x", 19)]
+        [InlineData("phonetips without resource", 15)]
         public void BrokenDownloadIsRefused(string broken, int exitCode)
         {
             using (var hydra = new Launcher())
@@ -110,6 +111,8 @@ namespace HydraDeploy.Tests
                     Directory.Delete(download.Source, true);
                 else if (broken == "size differs")
                     firmware["size"] = (long)firmware["size"] + 1;
+                else if (broken == "phonetips without resource")
+                    download.Add("phonetips", "tips1", null, "tips1.html");
                 else if (broken == "no framework zip")
                     File.Delete(Path.Combine(download.Source, "framework/fw.zip"));
                 else

@@ -1075,7 +1075,7 @@ namespace hydraDeploy
             catch (System.Exception e)
             {
                 LogRecord.LogRec("pepareDeploy_phonetips exception " + e.ToString());
-                ret = Program.ERROR_CODE.ERROR_PREDEPLOY_FRL;
+                ret = Program.ERROR_CODE.ERROR_PREDEPLOY_PHONETIPS;
             }
 
             LogRecord.LogRec("pepareDeploy_phonetips --\n");

@@ -119,7 +119,7 @@ namespace hydraDeploy
                 LogRecord.LogRec(getVersionAndTime("Start"));
 
                 //check AP5 config and status
-                string apsthome = envClass.getInstance().getATSPHome();
+                string apsthome = envClass.getInstance().getAPSTHome();
 
                 string strConfigurate = Path.Combine(apsthome, "FDAutoUpdate.ini");
                 //deploy of after update AP is only allowed when the download of this AP has been completed
@@ -202,21 +202,21 @@ namespace hydraDeploy
 
                                 }
 
-                                envresult = envClass.getInstance().pepareDeploy_firmware(DeployTemp_Dir, Path.Combine(DeployTemp_Dir, projectName), ServerSyncStatusxml);
+                                envresult = envClass.getInstance().prepareDeploy_firmware(DeployTemp_Dir, Path.Combine(DeployTemp_Dir, projectName), ServerSyncStatusxml);
                                 if (envresult != ERROR_CODE.NO_ERROR)
                                 {
                                     LogRecord.LogRec("envClass.getInstance().pepareDeploy_firmware fail");
                                     goto PreExitHandle;
                                 }
 
-                                envresult = envClass.getInstance().pepareDeploy_prl(DeployTemp_Dir, Path.Combine(DeployTemp_Dir, projectName), ServerSyncStatusxml);
+                                envresult = envClass.getInstance().prepareDeploy_prl(DeployTemp_Dir, Path.Combine(DeployTemp_Dir, projectName), ServerSyncStatusxml);
                                 if (envresult != ERROR_CODE.NO_ERROR)
                                 {
                                     LogRecord.LogRec("envClass.getInstance().pepareDeploy_prl fail");
                                     goto PreExitHandle;
                                 }
 
-                                envresult = envClass.getInstance().pepareDeploy_phonetips(DeployTemp_Dir, Path.Combine(DeployTemp_Dir, projectName), ServerSyncStatusxml);
+                                envresult = envClass.getInstance().prepareDeploy_phonetips(DeployTemp_Dir, Path.Combine(DeployTemp_Dir, projectName), ServerSyncStatusxml);
                                 if (envresult != ERROR_CODE.NO_ERROR)
                                 {
                                     LogRecord.LogRec("envClass.getInstance().pepareDeploy_phonetips fail");
@@ -297,7 +297,7 @@ namespace hydraDeploy
 
 
                     string syncpath = envClass.getInstance().getSyncStatus();
-                    string clientPath = envClass.getInstance().getClentStatus();
+                    string clientPath = envClass.getInstance().getClientStatus();
                     if (File.Exists(syncpath) && File.Exists(clientPath))
                     {
                         updateJsonFile jsonfile = new updateJsonFile();
@@ -394,9 +394,9 @@ namespace hydraDeploy
                             FileHandle.deleteFile(Path.Combine(exePath, "ClientStatus.json"));
                         }
 
-                        if (File.Exists(envClass.synjsonPath))
+                        if (File.Exists(envClass.syncjsonPath))
                         {
-                            FileHandle.deleteFile(envClass.synjsonPath);
+                            FileHandle.deleteFile(envClass.syncjsonPath);
                         }
 
                         if (File.Exists(Path.Combine(exePath, "serverSyncStatus.xml")))

@@ -19,7 +19,7 @@ namespace hydraDeploy
         public static string projectPath = string.Empty;
         public static string apstHome = string.Empty;
         public static string sourcePath = string.Empty;
-        public static string synjsonPath = string.Empty;
+        public static string syncjsonPath = string.Empty;
 
         public static envClass getInstance()
         {
@@ -52,7 +52,7 @@ namespace hydraDeploy
 
         public String getUpdateHistory()
         {
-            return Path.Combine(getATSPHome(), "FDAutoUpdaterHistory.txt");
+            return Path.Combine(getAPSTHome(), "FDAutoUpdaterHistory.txt");
         }
 
         public String getdeployHistory()
@@ -61,7 +61,7 @@ namespace hydraDeploy
             return Path.Combine(Program.exePath, "deployHistory.txt");
         }
         
-        public String getATSPHome()
+        public String getAPSTHome()
         {
             string path = Environment.GetEnvironmentVariable("APSTHOME");
             LogRecord.LogRec("root path is " + path);
@@ -98,28 +98,28 @@ namespace hydraDeploy
             return data;
         }
 
-        public String getTaregtDir()
+        public String getTargetDir()
         {
             string targetdir = string.Empty;
 
             if (args.ContainsKey("target"))
                 targetdir = args["target"];
             else
-                targetdir = getATSPHome();
+                targetdir = getAPSTHome();
 
             LogRecord.LogRec("Deploy target path is " + targetdir);
 
             return targetdir;
         }
 
-        public String getClentStatus()
+        public String getClientStatus()
         {
             string clientStatusJson = string.Empty;
 
             if (args.ContainsKey("clientstatus"))
                 clientStatusJson = args["clientstatus"];
             else
-                clientStatusJson = Path.Combine(getTaregtDir(), "ClientStatus.json");
+                clientStatusJson = Path.Combine(getTargetDir(), "ClientStatus.json");
 
             LogRecord.LogRec("clientStatusJson path is " + clientStatusJson);
 
@@ -275,10 +275,10 @@ namespace hydraDeploy
             Program.ERROR_CODE ret = Program.ERROR_CODE.NO_ERROR;
             try
             {
-                apstHome = getATSPHome();
+                apstHome = getAPSTHome();
                 sourcePath = getSourceDir();
-                synjsonPath = getSyncStatus();
-                projectPath = getTaregtDir();
+                syncjsonPath = getSyncStatus();
+                projectPath = getTargetDir();
 
 
                 if (ret == Program.ERROR_CODE.NO_ERROR)
@@ -291,7 +291,7 @@ namespace hydraDeploy
 
 
                 if (ret == Program.ERROR_CODE.NO_ERROR)
-                    if (!File.Exists(synjsonPath))
+                    if (!File.Exists(syncjsonPath))
                         ret = Program.ERROR_CODE.ERROR_MISSING_SYNC_STATUS;
             }
             catch (System.Exception e)
@@ -356,7 +356,7 @@ namespace hydraDeploy
             {
                 css = new XmlDocument();
 
-                String clientSyncStatus = Path.Combine(getTaregtDir(), "ClientSyncStatus.xml");
+                String clientSyncStatus = Path.Combine(getTargetDir(), "ClientSyncStatus.xml");
                 if(File.Exists(clientSyncStatus))
                 {
                     css.Load(clientSyncStatus);
@@ -820,7 +820,7 @@ namespace hydraDeploy
         }
 
 
-        public Program.ERROR_CODE pepareDeploy_firmware(string sourceDir, string targetDir, XmlDocument sss)
+        public Program.ERROR_CODE prepareDeploy_firmware(string sourceDir, string targetDir, XmlDocument sss)
         {
             Program.ERROR_CODE ret = Program.ERROR_CODE.NO_ERROR;
 
@@ -917,7 +917,7 @@ namespace hydraDeploy
         }
 
 
-        public Program.ERROR_CODE pepareDeploy_prl(string sourceDir, string targetDir, XmlDocument sss)
+        public Program.ERROR_CODE prepareDeploy_prl(string sourceDir, string targetDir, XmlDocument sss)
         {
             Program.ERROR_CODE ret = Program.ERROR_CODE.NO_ERROR;
 
@@ -1015,7 +1015,7 @@ namespace hydraDeploy
         }
 
 
-        public Program.ERROR_CODE pepareDeploy_phonetips(string sourceDir, string targetDir, XmlDocument sss)
+        public Program.ERROR_CODE prepareDeploy_phonetips(string sourceDir, string targetDir, XmlDocument sss)
         {
             Program.ERROR_CODE ret = Program.ERROR_CODE.NO_ERROR;
 

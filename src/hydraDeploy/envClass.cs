@@ -408,8 +408,8 @@ namespace hydraDeploy
                         JArray ja = obj["filelist"] as JArray;
                         if (ja != null )  // The first level is filelist
                         {
-                            XmlNode nfielist = spp.CreateNode(XmlNodeType.Element, "filelist", "");
-                            n.AppendChild(nfielist);
+                            XmlNode nfilelist = spp.CreateNode(XmlNodeType.Element, "filelist", "");
+                            n.AppendChild(nfilelist);
                             foreach (JObject jb in ja)
                             {
                                 XmlNode xnitem = spp.CreateNode(XmlNodeType.Element, "item", null);
@@ -420,7 +420,7 @@ namespace hydraDeploy
                                     nk.InnerText = dic[key];
                                     xnitem.AppendChild(nk);
                                 }
-                                nfielist.AppendChild(xnitem);
+                                nfilelist.AppendChild(xnitem);
                             }
                         }
                         JArray ja2 = obj["deletelist"] as JArray;
@@ -690,12 +690,12 @@ namespace hydraDeploy
                                     }
                                     if (pkgname.Equals("phonedll") || pkgname.Equals("driver"))
                                     {
-                                        String diablestr = item.SelectSingleNode("./disabled") == null ? "" : item.SelectSingleNode("./disabled").InnerText;
+                                        String disabledStr = item.SelectSingleNode("./disabled") == null ? "" : item.SelectSingleNode("./disabled").InnerText;
 
 
-                                        if (!String.IsNullOrWhiteSpace(diablestr))
+                                        if (!String.IsNullOrWhiteSpace(disabledStr))
                                         {
-                                            if (!"false".Equals(diablestr.ToLower()))
+                                            if (!"false".Equals(disabledStr.ToLower()))
                                             {
                                                 LogRecord.LogRec(String.Format("This item is disabled no file download,so skip unzip: {0}",
                                                     item.SelectSingleNode("./readableid").InnerText));
@@ -965,10 +965,10 @@ namespace hydraDeploy
                     {
                         LogRecord.LogRec("No prl need to be delete");
                     }
-                    XmlNode nfirmware = prlNode.SelectSingleNode("./filelist");
-                    if (nfirmware != null && nfirmware.HasChildNodes)
+                    XmlNode nfilelist = prlNode.SelectSingleNode("./filelist");
+                    if (nfilelist != null && nfilelist.HasChildNodes)
                     {
-                        foreach (XmlNode items in nfirmware.ChildNodes)
+                        foreach (XmlNode items in nfilelist.ChildNodes)
                         {
                             String readid = items.SelectSingleNode("./readableid") == null ? "" : items.SelectSingleNode("./readableid").InnerText;
                             if (!String.IsNullOrEmpty(readid))
@@ -1090,10 +1090,10 @@ namespace hydraDeploy
             try
             {
                 LogRecord.LogRec("pepareDeploy_DLL ++");
-                XmlNode firmware = sss.SelectSingleNode("/serversyncstatus/phonedll");
-                if (firmware != null && firmware.HasChildNodes)
+                XmlNode phonedllNode = sss.SelectSingleNode("/serversyncstatus/phonedll");
+                if (phonedllNode != null && phonedllNode.HasChildNodes)
                 {
-                    XmlNode deletelist = firmware.SelectSingleNode("./deletelist");
+                    XmlNode deletelist = phonedllNode.SelectSingleNode("./deletelist");
                     if (deletelist != null && deletelist.HasChildNodes)
                     {
                         LogRecord.LogRec("pepareDeploy_DLL handle delete list ++");
@@ -1144,11 +1144,11 @@ namespace hydraDeploy
                     {
                         LogRecord.LogRec("pepareDeploy_DLL: No dll need to be deleted");
                     }
-                    XmlNode nfirmware = firmware.SelectSingleNode("./filelist");
-                    if (nfirmware != null && nfirmware.HasChildNodes)
+                    XmlNode nfilelist = phonedllNode.SelectSingleNode("./filelist");
+                    if (nfilelist != null && nfilelist.HasChildNodes)
                     {
                         LogRecord.LogRec("pepareDeploy_DLL handle file list ++");
-                        foreach (XmlNode items in nfirmware.ChildNodes)
+                        foreach (XmlNode items in nfilelist.ChildNodes)
                         {
                             string readid = items.SelectSingleNode("./readableid") == null ? "" : items.SelectSingleNode("./readableid").InnerText;
                             string disabledStr = items.SelectSingleNode("./disabled") == null ? "" : items.SelectSingleNode("./disabled").InnerText;
@@ -1196,19 +1196,19 @@ namespace hydraDeploy
                                     LogRecord.LogRec(String.Format("pepareDeploy_DLL handle file list: will update icss: {0} ", readid));
                                     if (File.Exists(Path.Combine(sourceResource, "icss.xml")))
                                     {
-                                        XmlDocument downloadss = new XmlDocument();
-                                        downloadss.Load(Path.Combine(sourceResource, "icss.xml"));
+                                        XmlDocument downloadIcss = new XmlDocument();
+                                        downloadIcss.Load(Path.Combine(sourceResource, "icss.xml"));
 
-                                        XmlNode hander = downloadss.SelectSingleNode(String.Format("//handset[translate(@id,'ABCDEFGHIJKLMNOPQRSTUVWXYZ','abcdefghijklmnopqrstuvwxyz')='{0}']", readid.ToLower()));
-                                        if (hander != null)
+                                        XmlNode handset = downloadIcss.SelectSingleNode(String.Format("//handset[translate(@id,'ABCDEFGHIJKLMNOPQRSTUVWXYZ','abcdefghijklmnopqrstuvwxyz')='{0}']", readid.ToLower()));
+                                        if (handset != null)
                                         {
                                             LogRecord.LogRec(String.Format("pepareDeploy_DLL handle file list: update icss: {0} ", readid));
-                                            string manufacturename = string.Empty;
-                                            if (hander.ParentNode != null)
+                                            string manufacturerName = string.Empty;
+                                            if (handset.ParentNode != null)
                                             {
-                                                if (((XmlElement)hander.ParentNode).HasAttribute("name"))
+                                                if (((XmlElement)handset.ParentNode).HasAttribute("name"))
                                                 {
-                                                    manufacturename = ((XmlElement)hander.ParentNode).Attributes["name"].Value;
+                                                    manufacturerName = ((XmlElement)handset.ParentNode).Attributes["name"].Value;
                                                 }
                                             }
 
@@ -1218,13 +1218,13 @@ namespace hydraDeploy
                                                 updateHandler.ParentNode.RemoveChild(updateHandler);
                                             }
 
-                                            XmlNode manufacturrnode = icss.SelectSingleNode(String.Format("//manufacturer[@name='{0}']", manufacturename));
-                                            if (manufacturrnode == null)
+                                            XmlNode manufacturerNode = icss.SelectSingleNode(String.Format("//manufacturer[@name='{0}']", manufacturerName));
+                                            if (manufacturerNode == null)
                                             {
-                                                manufacturrnode = icss.DocumentElement.AppendChild(icss.CreateNode(XmlNodeType.Element, "manufacturer", null));
-                                                ((XmlElement)manufacturrnode).SetAttribute("name", manufacturename);
+                                                manufacturerNode = icss.DocumentElement.AppendChild(icss.CreateNode(XmlNodeType.Element, "manufacturer", null));
+                                                ((XmlElement)manufacturerNode).SetAttribute("name", manufacturerName);
                                             }
-                                            manufacturrnode.AppendChild(icss.ImportNode(hander, true));
+                                            manufacturerNode.AppendChild(icss.ImportNode(handset, true));
                                         }
 
                                     }
@@ -1269,10 +1269,10 @@ namespace hydraDeploy
             {
                 LogRecord.LogRec("process_driver ++");
 
-                XmlNode firmware = sss.SelectSingleNode("/serversyncstatus/driver");
-                if (firmware != null && firmware.HasChildNodes)
+                XmlNode driverNode = sss.SelectSingleNode("/serversyncstatus/driver");
+                if (driverNode != null && driverNode.HasChildNodes)
                 {
-                    XmlNode deletelist = firmware.SelectSingleNode("./deletelist");
+                    XmlNode deletelist = driverNode.SelectSingleNode("./deletelist");
                     if (deletelist != null && deletelist.HasChildNodes)
                     {
                         LogRecord.LogRec("process_driver handle delete list++");
@@ -1297,8 +1297,8 @@ namespace hydraDeploy
                                         {
                                             if (Path.GetExtension(file).Equals(".msi") && !Path.GetFileNameWithoutExtension(file).EndsWith("32"))
                                             {
-                                                processDriver drivere = new processDriver();
-                                                int ret1 = drivere.unInstallDriver(file);
+                                                processDriver driver = new processDriver();
+                                                int ret1 = driver.unInstallDriver(file);
                                                 if (ret1 == 0 || ret1 == MSI_UNKNOWN_PRODUCT || ret1 == MSI_REBOOT_REQUIRED)
                                                 {
                                                     FileHandle.deleteDirectory(Path.Combine(targetDir, "driver", handlerName));
@@ -1313,8 +1313,8 @@ namespace hydraDeploy
                                         {
                                             if (Path.GetExtension(file).Equals(".msi") && !Path.GetFileNameWithoutExtension(file).EndsWith("64"))
                                             {
-                                                processDriver drivere = new processDriver();
-                                                int ret1 = drivere.unInstallDriver(file);
+                                                processDriver driver = new processDriver();
+                                                int ret1 = driver.unInstallDriver(file);
                                                 if (ret1 == 0 || ret1 == MSI_UNKNOWN_PRODUCT || ret1 == MSI_REBOOT_REQUIRED)
                                                 {
                                                     FileHandle.deleteDirectory(Path.Combine(targetDir, "driver", handlerName));
@@ -1343,15 +1343,15 @@ namespace hydraDeploy
                         LogRecord.LogRec("process_driver NO driver need to delete");
                     }
 
-                    XmlNode nfirmware = firmware.SelectSingleNode("./filelist");
-                    if (nfirmware != null && nfirmware.HasChildNodes)
+                    XmlNode nfilelist = driverNode.SelectSingleNode("./filelist");
+                    if (nfilelist != null && nfilelist.HasChildNodes)
                     {
                         LogRecord.LogRec("process_driver handle file list ++");
 
-                        foreach (XmlNode items in nfirmware.ChildNodes)
+                        foreach (XmlNode items in nfilelist.ChildNodes)
                         {
                             string readid = items.SelectSingleNode("./readableid") == null ? "" : items.SelectSingleNode("./readableid").InnerText;
-                            String diablestr = items.SelectSingleNode("./disabled") == null ? "" : items.SelectSingleNode("./disabled").InnerText;
+                            String disabledStr = items.SelectSingleNode("./disabled") == null ? "" : items.SelectSingleNode("./disabled").InnerText;
                             if (!String.IsNullOrEmpty(readid))
                             {
                                 LogRecord.LogRec("process_driver handle file list: " + readid);
@@ -1371,11 +1371,11 @@ namespace hydraDeploy
                                         {
                                             if (Path.GetExtension(file).Equals(".msi") && !Path.GetFileNameWithoutExtension(file).EndsWith("32"))
                                             {
-                                                processDriver drivere = new processDriver();
-                                                int ret1 = drivere.unInstallDriver(file);
+                                                processDriver driver = new processDriver();
+                                                int ret1 = driver.unInstallDriver(file);
                                                 if (ret1 == 0 || ret1 == MSI_UNKNOWN_PRODUCT || ret1 == MSI_REBOOT_REQUIRED)
                                                 {
-                                                    if ("false".Equals(diablestr.ToLower()))
+                                                    if ("false".Equals(disabledStr.ToLower()))
                                                     {
                                                         FileHandle.deleteDirectory(Path.Combine(targetDir, "driver", readid));
                                                     }
@@ -1387,11 +1387,11 @@ namespace hydraDeploy
                                         {
                                             if (Path.GetExtension(file).Equals(".msi") && !Path.GetFileNameWithoutExtension(file).EndsWith("64"))
                                             {
-                                                processDriver drivere = new processDriver();
-                                                int ret1 = drivere.unInstallDriver(file);
+                                                processDriver driver = new processDriver();
+                                                int ret1 = driver.unInstallDriver(file);
                                                 if (ret1 == 0 || ret1 == MSI_UNKNOWN_PRODUCT || ret1 == MSI_REBOOT_REQUIRED)
                                                 {
-                                                    if ("false".Equals(diablestr.ToLower()))
+                                                    if ("false".Equals(disabledStr.ToLower()))
                                                     {
                                                         FileHandle.deleteDirectory(Path.Combine(targetDir, "driver", readid));
                                                     }
@@ -1407,7 +1407,7 @@ namespace hydraDeploy
                                 else
                                     LogRecord.LogRec("can't find it in target folder,skip unInstall :" + readid);
 
-                                if (!"false".Equals(diablestr.ToLower()))
+                                if (!"false".Equals(disabledStr.ToLower()))
                                 {
                                     LogRecord.LogRec("The file is disabled, " + readid);
                                     continue;
@@ -1431,12 +1431,12 @@ namespace hydraDeploy
                                             if (Path.GetExtension(file).Equals(".msi") && !Path.GetFileNameWithoutExtension(file).EndsWith("32"))
                                             {
                                                 LogRecord.LogRec("process_driver Install driver: " + file);                                               
-                                                processDriver drivere = new processDriver();
+                                                processDriver driver = new processDriver();
 
                                                 //force uninstall if installed already
-                                                int ret2 = drivere.unInstallDriver(file);
+                                                int ret2 = driver.unInstallDriver(file);
 
-                                                ret2 = drivere.InstallDriver(file);
+                                                ret2 = driver.InstallDriver(file);
                                                 if (ret2 == 0)
                                                 {
                                                     deployHistory.getInstance().recordHistory("driver", readid);
@@ -1453,11 +1453,11 @@ namespace hydraDeploy
                                             if (Path.GetExtension(file).Equals(".msi") && !Path.GetFileNameWithoutExtension(file).EndsWith("64"))
                                             {
                                                 LogRecord.LogRec("process_driver Install driver: " + file);
-                                                processDriver drivere = new processDriver();
+                                                processDriver driver = new processDriver();
                                                 //force uninstall if installed already
-                                                int ret2 = drivere.unInstallDriver(file);
+                                                int ret2 = driver.unInstallDriver(file);
 
-                                                ret2 = drivere.InstallDriver(file);
+                                                ret2 = driver.InstallDriver(file);
                                                 if (ret2 == 0)
                                                 {
                                                     deployHistory.getInstance().recordHistory("driver", readid);
@@ -1524,9 +1524,9 @@ namespace hydraDeploy
                             string key = childItem.Name;
                             string value = node.InnerText;
 
-                            operateINIFile i = new operateINIFile(configfile);
+                            operateINIFile inifile = new operateINIFile(configfile);
 
-                            i.IniWriteValue("configFromServer", key, value);
+                            inifile.IniWriteValue("configFromServer", key, value);
 
                         }
                     }

@@ -5,7 +5,7 @@ namespace hydraDeploy
 {
     class processDriver
     {
-        string msiPath = System.IO.Path.Combine(Environment.SystemDirectory, "msiexec.exe");
+        string msiexecPath = Path.Combine(Environment.SystemDirectory, "msiexec.exe");
 
         /* uninstall driver
          * return:
@@ -23,10 +23,10 @@ namespace hydraDeploy
                     result = -1;
                     return result;
                 }
-                if (File.Exists(msiPath))
+                if (File.Exists(msiexecPath))
                 {
                     Process p = new Process();
-                    p.StartInfo.FileName = msiPath;
+                    p.StartInfo.FileName = msiexecPath;
                     p.StartInfo.CreateNoWindow = true;
                     p.StartInfo.Arguments = string.Format("/x \"{0}\" /qn /norestart", driverMsiPath);
                     p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -36,7 +36,7 @@ namespace hydraDeploy
                 }
                 else
                 {
-                    LogRecord.LogRec("file is not exist: " + msiPath);
+                    LogRecord.LogRec("file is not exist: " + msiexecPath);
                     result = -1;
                 }
             }
@@ -64,10 +64,10 @@ namespace hydraDeploy
                     result = -1;
                     return result;
                 }
-                if (File.Exists(msiPath))
+                if (File.Exists(msiexecPath))
                 {
                     Process p = new Process();
-                    p.StartInfo.FileName = msiPath;
+                    p.StartInfo.FileName = msiexecPath;
                     p.StartInfo.CreateNoWindow = true;
                     p.StartInfo.Arguments = string.Format("/i \"{0}\" /qn /norestart", driverMsiPath);
                     p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -78,7 +78,7 @@ namespace hydraDeploy
                 }
                 else
                 {
-                    LogRecord.LogRec("file is not exist: " + msiPath);
+                    LogRecord.LogRec("file is not exist: " + msiexecPath);
                     result = -1;
                 }
             }

@@ -170,14 +170,14 @@ namespace hydraDeploy
         /*
          * CountFiles count the file information and log it
          */
-        public static void CountFiles(string origianDir)
+        public static void CountFiles(string originalDir)
         {
 
             LogRecord.LogRec("CountFiles ++ ");
             try
             {
 
-                DirFiles(origianDir);
+                DirFiles(originalDir);
 
                 LogRecord.LogRec(string.Format("After unzip there is total {0} files\n", fileCount));
             }

@@ -56,8 +56,7 @@ namespace hydraDeploy
 
         static int Main(string[] args)
         {
-            int result = Main_main(args);
-            return result;
+            return Main_main(args);
         }
 
         /*
@@ -100,7 +99,7 @@ namespace hydraDeploy
                     {   
                         if (File.Exists(fileName))
                         {
-                            FileInfo fileInfo = new System.IO.FileInfo(fileName);
+                            FileInfo fileInfo = new FileInfo(fileName);
                             long filelength = fileInfo.Length;    
                             if (filelength > 52428800)
                             {
@@ -126,13 +125,13 @@ namespace hydraDeploy
                 if (File.Exists(strConfigurate))
                 {
                     operateINIFile config_file = new operateINIFile(strConfigurate);
-                    string ret = config_file.IniReadValue("config", "status");
-                    if (ret.Equals("12"))
+                    string status = config_file.IniReadValue("config", "status");
+                    if (status.Equals("12"))
                     {
                         //normal right state
                         LogRecord.LogRec("download already complete");
                     }
-                    else if (ret.Equals("100"))
+                    else if (status.Equals("100"))
                     {
                         //no update just return
                         LogRecord.LogRec("No update");
@@ -304,8 +303,7 @@ namespace hydraDeploy
                         string tempjson = jsonfile.modifyJson(syncpath, clientPath);
                         if (!string.IsNullOrEmpty(tempjson))
                         {
-                            StreamWriter strWriter = null;
-                            strWriter = new StreamWriter(Path.Combine(exePath, "ClientStatus.json"));
+                            StreamWriter strWriter = new StreamWriter(Path.Combine(exePath, "ClientStatus.json"));
                             strWriter.WriteLine(tempjson);
                             strWriter.Flush();
                             strWriter.Close();
@@ -333,10 +331,10 @@ namespace hydraDeploy
 
                     bool bfdbackup = true;
                     //copy fdbackup to $apsthome
-                    string apshome_temp = Path.Combine(apsthome, "fdbackup");
-                    if (Directory.Exists(apshome_temp))
+                    string fdbackupDir = Path.Combine(apsthome, "fdbackup");
+                    if (Directory.Exists(fdbackupDir))
                     {
-                        string[] files = Directory.GetFiles(apshome_temp);
+                        string[] files = Directory.GetFiles(fdbackupDir);
                         foreach (string srcFileName in files)
                         {
                             string destfilename = Path.GetFileName(srcFileName);
@@ -357,10 +355,10 @@ namespace hydraDeploy
                     }
                     else
                     {
-                        LogRecord.LogRec(string.Format("{0} is not exist,so don't need copy file", apshome_temp));
+                        LogRecord.LogRec(string.Format("{0} is not exist,so don't need copy file", fdbackupDir));
                     }
 
-                    if (bclientStatus && bicss != false && bfdbackup)
+                    if (bclientStatus && bicss && bfdbackup)
                     {
                         //create goldenJson.json after deploy, this json use to copy gold json file to $adb_file
                         envClass.getInstance().generateGoldenjson(Path.Combine(DeployTemp_Dir, projectName));
@@ -468,11 +466,9 @@ namespace hydraDeploy
         }
         static private string getVersionAndTime(string str)
         {
-            string tem = string.Empty;
             string ver = Assembly.GetExecutingAssembly().GetName().Version.ToString();
             DateTime timestart = DateTime.Now;
-            tem = string.Format("{0} on {1} version is: {2}", str, timestart.ToString("yyyy/MM/dd  HH:mm:ss"), ver);
-            return tem;
+            return string.Format("{0} on {1} version is: {2}", str, timestart.ToString("yyyy/MM/dd  HH:mm:ss"), ver);
         }
 
         static void CurrentDomain_UnhandledException(object sender,

@@ -25,7 +25,7 @@ namespace hydraDeploy
         public string IniReadValue(string Section,string Key)
         {
             StringBuilder temp = new StringBuilder(255);
-            int i = GetPrivateProfileString(Section,Key,"", temp, 255,this.path);
+            GetPrivateProfileString(Section,Key,"", temp, 255,this.path);
             LogRecord.LogRec("In IniReadValue, the value is " + temp.ToString());
             return temp.ToString();
         }

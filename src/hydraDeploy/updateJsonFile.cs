@@ -110,8 +110,7 @@ namespace hydraDeploy
         public JObject readJSON(string path)
         {
             string JSONString = File.ReadAllText(path, Encoding.UTF8);
-            JObject Result = (JObject)JsonConvert.DeserializeObject(JSONString);
-            return Result;
+            return (JObject)JsonConvert.DeserializeObject(JSONString);
         }
         public string modifyJson(string serverJson, string clientJson)
         {
@@ -168,8 +167,7 @@ namespace hydraDeploy
                     {
                         foreach (string sitem in serverdeletelist)
                         {
-                            string serverobj = sitem;
-                            updateDeletelist(clientdeletelist, clientfilelist, serverobj);
+                            updateDeletelist(clientdeletelist, clientfilelist, sitem);
                         }
                     }
 

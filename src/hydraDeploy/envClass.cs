@@ -83,19 +83,19 @@ namespace hydraDeploy
 
         public String getDeployTempDir()
         {
-            string data = string.Empty;
+            string deployTempDir = string.Empty;
 
             if (args.ContainsKey("source"))
             {
-                data = Path.Combine(Path.GetDirectoryName(args["source"]), "DeployTemp");
+                deployTempDir = Path.Combine(Path.GetDirectoryName(args["source"]), "DeployTemp");
             }
             else
-                data = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "DeployTemp");
+                deployTempDir = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "DeployTemp");
 
 
-            LogRecord.LogRec("Deploy Temp path is " + data);
+            LogRecord.LogRec("Deploy Temp path is " + deployTempDir);
 
-            return data;
+            return deployTempDir;
         }
 
         public String getTargetDir()
@@ -1174,15 +1174,15 @@ namespace hydraDeploy
 
                                     continue;
                                 }
-                                String sourceDir2 = Path.Combine(sourceDir, "phonedll", readid);
-                                String targetDir2 = Path.Combine(targetDir, "phonedll", readid);
-                                if (!isWithinFolder(Path.Combine(targetDir, "phonedll"), targetDir2))
+                                String dllSourceDir = Path.Combine(sourceDir, "phonedll", readid);
+                                String dllTargetDir = Path.Combine(targetDir, "phonedll", readid);
+                                if (!isWithinFolder(Path.Combine(targetDir, "phonedll"), dllTargetDir))
                                 {
                                     LogRecord.LogRec(String.Format("pepareDeploy_DLL handle file list invalid name :{0} ", readid));
                                     ret = Program.ERROR_CODE.ERROR_PREDEPLOY_DLL;
                                     continue;
                                 }
-                                bool ret1 = FileHandle.xCopy(sourceDir2, targetDir2);
+                                bool ret1 = FileHandle.xCopy(dllSourceDir, dllTargetDir);
                                 if (!ret1)
                                 {
                                     LogRecord.LogRec(String.Format("pepareDeploy_DLL handle file list Copy fail :{0} ", readid));

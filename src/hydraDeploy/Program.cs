@@ -419,7 +419,8 @@ namespace hydraDeploy
                 }
                 else
                 {
-                    envresult = ERROR_CODE.ERROR_WRONG_PARAMETER;
+                    if (envresult == ERROR_CODE.NO_ERROR)
+                        envresult = ERROR_CODE.ERROR_WRONG_PARAMETER;
                     LogRecord.LogRec(string.Format("checkevn return: {0} project name {1}",envresult,projectName));
                 }
 

@@ -94,7 +94,7 @@ namespace HydraDeploy.Tests
         }
 
         [Theory]
-        [InlineData("no source folder", 20)]
+        [InlineData("no source folder", 2)]
         [InlineData("size differs", 8)]
         [InlineData("no framework zip", 11)]
         [InlineData("../x", 19)]

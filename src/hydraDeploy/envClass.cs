@@ -1291,6 +1291,7 @@ namespace hydraDeploy
                                 if (Directory.Exists(deletepath))
                                 {
                                     string[] files = Directory.GetFiles(deletepath);
+                                    bool deleteFolder = false;
                                     foreach (string file in files)
                                     {
                                         if (Environment.Is64BitOperatingSystem)
@@ -1301,7 +1302,7 @@ namespace hydraDeploy
                                                 int ret1 = driver.unInstallDriver(file);
                                                 if (ret1 == 0 || ret1 == MSI_UNKNOWN_PRODUCT || ret1 == MSI_REBOOT_REQUIRED)
                                                 {
-                                                    FileHandle.deleteDirectory(Path.Combine(targetDir, "driver", handlerName));
+                                                    deleteFolder = true;
                                                 }
                                                 else
                                                 {
@@ -1317,7 +1318,7 @@ namespace hydraDeploy
                                                 int ret1 = driver.unInstallDriver(file);
                                                 if (ret1 == 0 || ret1 == MSI_UNKNOWN_PRODUCT || ret1 == MSI_REBOOT_REQUIRED)
                                                 {
-                                                    FileHandle.deleteDirectory(Path.Combine(targetDir, "driver", handlerName));
+                                                    deleteFolder = true;
                                                 }
                                                 else
                                                 {
@@ -1328,6 +1329,8 @@ namespace hydraDeploy
 
 
                                     }
+                                    if (deleteFolder)
+                                        FileHandle.deleteDirectory(Path.Combine(targetDir, "driver", handlerName));
                                 }
                                 else
                                     LogRecord.LogRec("can't find it in target folder,skip delete :" + handlerName);
@@ -1365,6 +1368,7 @@ namespace hydraDeploy
                                 if (Directory.Exists(deletepath))
                                 {
                                     string[] files = Directory.GetFiles(deletepath);
+                                    bool deleteFolder = false;
                                     foreach (string file in files)
                                     {
                                         if (Environment.Is64BitOperatingSystem)
@@ -1377,7 +1381,7 @@ namespace hydraDeploy
                                                 {
                                                     if ("false".Equals(disabledStr.ToLower()))
                                                     {
-                                                        FileHandle.deleteDirectory(Path.Combine(targetDir, "driver", readid));
+                                                        deleteFolder = true;
                                                     }
 
                                                 }
@@ -1393,7 +1397,7 @@ namespace hydraDeploy
                                                 {
                                                     if ("false".Equals(disabledStr.ToLower()))
                                                     {
-                                                        FileHandle.deleteDirectory(Path.Combine(targetDir, "driver", readid));
+                                                        deleteFolder = true;
                                                     }
 
                                                 }
@@ -1403,6 +1407,8 @@ namespace hydraDeploy
 
 
                                     }
+                                    if (deleteFolder)
+                                        FileHandle.deleteDirectory(Path.Combine(targetDir, "driver", readid));
                                 }
                                 else
                                     LogRecord.LogRec("can't find it in target folder,skip unInstall :" + readid);

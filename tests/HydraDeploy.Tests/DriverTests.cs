@@ -18,13 +18,15 @@ namespace HydraDeploy.Tests
             {
                 File.WriteAllText(hydra["ClientStatus.json"], "{\"sync\":{\"status\":{\"driver\":{\"filelist\":[],\"deletelist\":[]}}}}");
                 var download = new Download(hydra);
-                download.Add("driver", "usbdrv", false, "resource/usbdrv64.msi", "resource/usbdrv32.msi");
+                download.Add("driver", "usbdrv", false, "resource/usbdrv64.msi", "resource/usbdrv32.msi", "resource/usbfilter.msi");
                 download.Add("driver", "camdrv", false, "resource/camdrv.msi");
                 Assert.Equal(0, download.Deploy());
 
                 string usb = hydra["driver/usbdrv/resource/usbdrv64.msi"];
                 string cam = hydra["driver/camdrv/resource/camdrv.msi"];
+                string filter = hydra["driver/usbdrv/resource/usbfilter.msi"];
                 Assert.Contains(usb, Installed());
+                Assert.Contains(filter, Installed());
                 Assert.Contains(cam, Installed());
                 Assert.DoesNotContain(hydra["driver/usbdrv/resource/usbdrv32.msi"], Installed());
                 string history = File.ReadAllText(hydra["FDAutoUpdaterHistory.txt"]);
@@ -36,7 +38,9 @@ namespace HydraDeploy.Tests
                 download.Add("driver", "camdrv", true, "resource/camdrv.msi");
                 Assert.Equal(0, download.Deploy());
 
+                // every msi of a deleted driver is uninstalled before its folder goes
                 Assert.DoesNotContain(usb, Installed());
+                Assert.DoesNotContain(filter, Installed());
                 Assert.False(Directory.Exists(hydra["driver/usbdrv"]));
                 Assert.DoesNotContain(cam, Installed());
                 Assert.True(File.Exists(cam));

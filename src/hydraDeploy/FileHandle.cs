@@ -351,9 +351,11 @@ namespace hydraDeploy
                 string sDeployHistoryFile = envClass.getInstance().getdeployHistory();
                 if (File.Exists(sDeployHistoryFile))
                 {
-                    StreamReader reader = new StreamReader(sDeployHistoryFile);
-                    readStr = reader.ReadToEnd();
-                    reader.Close();
+                    using (StreamReader reader = new StreamReader(sDeployHistoryFile))
+                    {
+                        readStr = reader.ReadToEnd();
+                        reader.Close();
+                    }
                 }
                 else
                 {

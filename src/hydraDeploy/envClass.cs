@@ -165,25 +165,27 @@ namespace hydraDeploy
                 if (File.Exists(exefile))
                 {
 
-                    Process p = new Process();
-                    p.StartInfo.FileName = exefile;
-                    p.StartInfo.CreateNoWindow = true;
-                    p.StartInfo.Arguments = String.Format("x \"{0}\" -o\"{1}\" -aoa -r", zipfile, targetDir);
-                    p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                    p.StartInfo.RedirectStandardOutput = true;
-                    p.StartInfo.UseShellExecute = false;
-
-                    p.Start();
-
-                    while (!p.StandardOutput.EndOfStream)
+                    using (Process p = new Process())
                     {
-                        String line = p.StandardOutput.ReadLine();
-                        LogRecord.LogRec(line);
+                        p.StartInfo.FileName = exefile;
+                        p.StartInfo.CreateNoWindow = true;
+                        p.StartInfo.Arguments = String.Format("x \"{0}\" -o\"{1}\" -aoa -r", zipfile, targetDir);
+                        p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                        p.StartInfo.RedirectStandardOutput = true;
+                        p.StartInfo.UseShellExecute = false;
 
+                        p.Start();
+
+                        while (!p.StandardOutput.EndOfStream)
+                        {
+                            String line = p.StandardOutput.ReadLine();
+                            LogRecord.LogRec(line);
+
+                        }
+
+                        p.WaitForExit();               
+                        returnCode = p.ExitCode;
                     }
-
-                    p.WaitForExit();               
-                    returnCode = p.ExitCode;
             
                 }
                 else

@@ -25,14 +25,16 @@ namespace hydraDeploy
                 }
                 if (File.Exists(msiexecPath))
                 {
-                    Process p = new Process();
-                    p.StartInfo.FileName = msiexecPath;
-                    p.StartInfo.CreateNoWindow = true;
-                    p.StartInfo.Arguments = string.Format("/x \"{0}\" /qn /norestart", driverMsiPath);
-                    p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                    p.Start();
-                    p.WaitForExit();
-                    result = p.ExitCode;
+                    using (Process p = new Process())
+                    {
+                        p.StartInfo.FileName = msiexecPath;
+                        p.StartInfo.CreateNoWindow = true;
+                        p.StartInfo.Arguments = string.Format("/x \"{0}\" /qn /norestart", driverMsiPath);
+                        p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                        p.Start();
+                        p.WaitForExit();
+                        result = p.ExitCode;
+                    }
                 }
                 else
                 {
@@ -66,14 +68,16 @@ namespace hydraDeploy
                 }
                 if (File.Exists(msiexecPath))
                 {
-                    Process p = new Process();
-                    p.StartInfo.FileName = msiexecPath;
-                    p.StartInfo.CreateNoWindow = true;
-                    p.StartInfo.Arguments = string.Format("/i \"{0}\" /qn /norestart", driverMsiPath);
-                    p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                    p.Start();
-                    p.WaitForExit();
-                    result = p.ExitCode;
+                    using (Process p = new Process())
+                    {
+                        p.StartInfo.FileName = msiexecPath;
+                        p.StartInfo.CreateNoWindow = true;
+                        p.StartInfo.Arguments = string.Format("/i \"{0}\" /qn /norestart", driverMsiPath);
+                        p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                        p.Start();
+                        p.WaitForExit();
+                        result = p.ExitCode;
+                    }
 
                 }
                 else

@@ -217,19 +217,27 @@ namespace hydraDeploy
             {
                if( File.Exists(exePath) )
                 {
-                    Process p = new Process();
-                    p.StartInfo.FileName = exePath;
-                    p.StartInfo.CreateNoWindow = true;
-                    p.StartInfo.Arguments = para;
-                    p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                    using (Process p = new Process())
+                    {
+                        p.StartInfo.FileName = exePath;
+                        p.StartInfo.CreateNoWindow = true;
+                        p.StartInfo.Arguments = para;
+                        p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 
-                    p.Start();
-                    p.WaitForExit(timeout);
-                    returnCode = p.ExitCode;
+                        p.Start();
+                        if (p.WaitForExit(timeout))
+                            returnCode = p.ExitCode;
+                        else
+                        {
+                            LogRecord.LogRec(String.Format("runexe {0} timeout, kill it", exePath));
+                            p.Kill();
+                        }
+                    }
                 }
             }
-            catch(System.Exception )
+            catch(System.Exception e)
             {
+                LogRecord.LogRec(String.Format("runexe {0} exception {1}", exePath, e.ToString()));
             }
 
             return returnCode;
@@ -255,9 +263,9 @@ namespace hydraDeploy
                 escapedPath += new string('\\', trailingSlashes);
                 String cmd = String.Format("-createGolden -sourcepath=\"{0}\"", escapedPath);
                 returnCode = runexe(exe, cmd, 7200000);
-            }catch (System.Exception )
+            }catch (System.Exception e)
             {
-
+                LogRecord.LogRec("generateGoldenjson exception " + e.ToString());
             }
 
             return returnCode;

@@ -354,7 +354,6 @@ namespace hydraDeploy
                     using (StreamReader reader = new StreamReader(sDeployHistoryFile))
                     {
                         readStr = reader.ReadToEnd();
-                        reader.Close();
                     }
                 }
                 else
